@@ -1,0 +1,64 @@
+-- Tables of the ERP database that the service reads and writes.
+CREATE TABLE dbo.Sirketler (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    SirketKodu NVARCHAR(50) NOT NULL,
+    Tel NVARCHAR(50) NULL
+);
+
+CREATE TABLE dbo.TopluMesajParametreleri (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    SmsEntegrasyonTuru INT NULL,
+    SmsMutluCellUserName NVARCHAR(100) NULL,
+    SmsMutluCellParola NVARCHAR(100) NULL,
+    SmsOrganizatorBaslik NVARCHAR(50) NULL
+);
+
+CREATE TABLE dbo.Cariler (
+    CariId INT IDENTITY(1,1) PRIMARY KEY,
+    SirketKodu NVARCHAR(50) NOT NULL,
+    Kodu NVARCHAR(50) NOT NULL,
+    Adi NVARCHAR(200) NULL,
+    Ilgili NVARCHAR(100) NULL,
+    CepTel NVARCHAR(20) NULL
+);
+
+CREATE TABLE dbo.CariHareketleri (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    CariId INT NOT NULL,
+    SirketKodu NVARCHAR(50) NOT NULL,
+    Tarih DATETIME NOT NULL,
+    Vade DATETIME NULL,
+    Tutar DECIMAL(18,2) NOT NULL,
+    Borc DECIMAL(18,2) NOT NULL,
+    Alacak DECIMAL(18,2) NOT NULL,
+    AcikTutar DECIMAL(18,2) NULL,
+    AcikTutarOzelHesap DECIMAL(18,2) NULL
+);
+
+CREATE TABLE dbo.ST_TABLO_TAHSILATFIS (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    FISNO NVARCHAR(50) NULL,
+    CARIKOD NVARCHAR(50) NULL,
+    TARIH DATETIME NULL,
+    TOPLAM DECIMAL(18,2) NULL,
+    SMSBILDIRILDI BIT NULL,
+    SMSGONDERMEZAMANI DATETIME NULL
+);
+
+CREATE TABLE dbo.ST_TABLO_TAHSILATDETAY (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    FISID INT NOT NULL,
+    TUR NVARCHAR(50) NULL,
+    TUTAR DECIMAL(18,2) NULL
+);
+
+CREATE TABLE dbo.SmsLogs (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    SirketKodu NVARCHAR(50) NULL,
+    CreatedAt DATETIME NOT NULL,
+    Success BIT NOT NULL,
+    Message NVARCHAR(MAX) NULL,
+    ResponseContent NVARCHAR(MAX) NULL,
+    RecipientNumbers NVARCHAR(MAX) NULL,
+    GonderenKullanici NVARCHAR(100) NULL
+);
