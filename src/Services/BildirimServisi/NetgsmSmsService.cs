@@ -40,6 +40,7 @@ namespace QuantumErpServisi.Services.BildirimServisi
             _httpClient = new HttpClient();
             _log = log;
             _sirketKodu = sirketKodu;
+            _url = System.Configuration.ConfigurationManager.AppSettings["NetgsmUrl"] ?? _url;
 
             try
             {
