@@ -59,8 +59,8 @@ namespace QuantumErpServisi
                 while (true)
                 {
                     calisanlar.RemoveAll(t => t.IsCompleted);
-                    foreach (var (key, aralik, is_) in isler)
-                        calisanlar.Add(Task.Run(() => _scheduler.TryRunAsync(key, aralik, t => SirketlerIcinAsync(is_, t), Log, token)));
+                    foreach (var (key, aralik, gorev) in isler)
+                        calisanlar.Add(Task.Run(() => _scheduler.TryRunAsync(key, aralik, t => SirketlerIcinAsync(gorev, t), Log, token)));
                     await Task.Delay(DonguAraligi, token).ConfigureAwait(false);
                 }
             }
@@ -68,7 +68,7 @@ namespace QuantumErpServisi
             try { await Task.WhenAll(calisanlar).ConfigureAwait(false); } catch (OperationCanceledException) { }
         }
 
-        private IEnumerable<(string Key, TimeSpan Aralik, Func<string, CancellationToken, Task> Is)> Isler()
+        private IEnumerable<(string Key, TimeSpan Aralik, Func<string, CancellationToken, Task> Gorev)> Isler()
         {
             var sms = new SmsBildirimServisi(Log);
             bool detayliLog = bool.TryParse(ConfigurationManager.AppSettings["DetayliLog"], out var d) && d;
@@ -83,7 +83,7 @@ namespace QuantumErpServisi
                 new UrunAgacMaliyetServisiV1(Log).UrunAgaciMaliyetleriniGuncelleAsync(sirketKodu, token));
         }
 
-        private static async Task SirketlerIcinAsync(Func<string, CancellationToken, Task> is_, CancellationToken token)
+        private static async Task SirketlerIcinAsync(Func<string, CancellationToken, Task> gorev, CancellationToken token)
         {
             List<string> sirketKodlari;
             using (var context = new Erp_EntitiyEntities())
@@ -91,7 +91,7 @@ namespace QuantumErpServisi
             foreach (var sirketKodu in sirketKodlari)
             {
                 token.ThrowIfCancellationRequested();
-                await is_(sirketKodu, token).ConfigureAwait(false);
+                await gorev(sirketKodu, token).ConfigureAwait(false);
             }
         }
 

@@ -33,7 +33,7 @@ while (true)
         var messages = root.TryGetProperty("messages", out var m) && m.ValueKind == JsonValueKind.Array ? m.EnumerateArray().ToList() : new();
         if (credential != user + ":" + password) (code, description) = ("30", "invalid credentials");
         else if (string.IsNullOrWhiteSpace(root.TryGetProperty("msgheader", out var h) ? h.GetString() : null)) (code, description) = ("40", "empty message header");
-        else if (messages.Count == 0) (code, description) = ("20", "no messages");
+        else if (messages.Count == 0) (code, description) = ("50", "no messages");
         else if (messages.Any(x => string.IsNullOrWhiteSpace(x.GetProperty("no").GetString()) || string.IsNullOrWhiteSpace(x.GetProperty("msg").GetString())))
             (code, description) = ("20", "message without number or text");
         else
