@@ -269,25 +269,25 @@ sealed class TdsSession(TcpClient client, string pgBaglanti)
     {
         w.Write((byte)0x81);
         w.Write((ushort)r.FieldCount);
-        var types = new Type[r.FieldCount];
+        var tds = new byte[r.FieldCount];
         var scales = new byte[r.FieldCount];
         for (int i = 0; i < r.FieldCount; i++)
         {
-            var t = types[i] = r.GetFieldType(i);
+            var t = r.GetFieldType(i);
             w.Write(0);
             w.Write((ushort)1);
-            if (t == typeof(int) || t == typeof(long) || t == typeof(short)) w.Write(new byte[] { 0x26, (byte)(t == typeof(long) ? 8 : t == typeof(int) ? 4 : 2) });
-            else if (t == typeof(bool)) w.Write(new byte[] { 0x68, 1 });
-            else if (t == typeof(double) || t == typeof(float)) w.Write(new byte[] { 0x6D, 8 });
-            else if (t == typeof(DateTime)) w.Write(new byte[] { 0x2A, 7 });
+            if (t == typeof(int) || t == typeof(long) || t == typeof(short)) w.Write(new byte[] { tds[i] = 0x26, (byte)(t == typeof(long) ? 8 : t == typeof(int) ? 4 : 2) });
+            else if (t == typeof(bool)) w.Write(new byte[] { tds[i] = 0x68, 1 });
+            else if (t == typeof(double) || t == typeof(float)) w.Write(new byte[] { tds[i] = 0x6D, 8 });
+            else if (t == typeof(DateTime)) w.Write(new byte[] { tds[i] = 0x2A, 7 });
             else if (t == typeof(decimal))
             {
                 scales[i] = (byte)rows.Select(v => v[i] is decimal d ? d.Scale : 0).DefaultIfEmpty(0).Max();
-                w.Write(new byte[] { 0x6A, 17, 38, scales[i] });
+                w.Write(new byte[] { tds[i] = 0x6A, 17, 38, scales[i] });
             }
             else
             {
-                w.Write(new byte[] { 0xE7, 0xFF, 0xFF });
+                w.Write(new byte[] { tds[i] = 0xE7, 0xFF, 0xFF });
                 w.Write(Collation);
             }
             w.Write(BVar(r.GetName(i)));
@@ -297,46 +297,29 @@ sealed class TdsSession(TcpClient client, string pgBaglanti)
             w.Write((byte)0xD1);
             for (int i = 0; i < row.Length; i++)
             {
-                object v = row[i] is DBNull ? null : row[i];
-                var t = types[i];
-                if (t == typeof(int) || t == typeof(long) || t == typeof(short) || t == typeof(bool) || t == typeof(double) || t == typeof(float))
+                object v = row[i];
+                if (tds[i] == 0xE7)
                 {
-                    byte[] data = v switch
-                    {
-                        null => [],
-                        int n => BitConverter.GetBytes(n),
-                        long n => BitConverter.GetBytes(n),
-                        short n => BitConverter.GetBytes(n),
-                        bool b => [(byte)(b ? 1 : 0)],
-                        _ => BitConverter.GetBytes(Convert.ToDouble(v)),
-                    };
-                    w.Write((byte)data.Length);
-                    w.Write(data);
-                }
-                else if (t == typeof(DateTime))
-                {
-                    if (v == null) { w.Write((byte)0); continue; }
-                    var d = (DateTime)v;
-                    w.Write((byte)8);
-                    w.Write(BitConverter.GetBytes(d.TimeOfDay.Ticks), 0, 5);
-                    w.Write(BitConverter.GetBytes((d - DateTime.MinValue).Days), 0, 3);
-                }
-                else if (t == typeof(decimal))
-                {
-                    if (v == null) { w.Write((byte)0); continue; }
-                    var d = (decimal)v;
-                    var bits = decimal.GetBits(decimal.Round(Math.Abs(d) * (decimal)Math.Pow(10, scales[i])));
-                    w.Write(new byte[] { 17, (byte)(d < 0 ? 0 : 1) });
-                    w.Write(bits[0]); w.Write(bits[1]); w.Write(bits[2]); w.Write(0);
-                }
-                else if (v == null) w.Write(-1L);
-                else
-                {
+                    if (v is DBNull) { w.Write(-1L); continue; }
                     var text = Encoding.Unicode.GetBytes(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
                     w.Write((long)text.Length);
                     if (text.Length > 0) { w.Write(text.Length); w.Write(text); }
                     w.Write(0);
+                    continue;
                 }
+                byte[] data = v switch
+                {
+                    DBNull => [],
+                    int n => BitConverter.GetBytes(n),
+                    long n => BitConverter.GetBytes(n),
+                    short n => BitConverter.GetBytes(n),
+                    bool b => [(byte)(b ? 1 : 0)],
+                    DateTime d => [.. BitConverter.GetBytes(d.TimeOfDay.Ticks)[..5], .. BitConverter.GetBytes((d - DateTime.MinValue).Days)[..3]],
+                    decimal d => [(byte)(d < 0 ? 0 : 1), .. decimal.GetBits(decimal.Round(Math.Abs(d) * (decimal)Math.Pow(10, scales[i]))).SelectMany(BitConverter.GetBytes).Take(12), 0, 0, 0, 0],
+                    _ => BitConverter.GetBytes(Convert.ToDouble(v)),
+                };
+                w.Write((byte)data.Length);
+                w.Write(data);
             }
         }
         Done(0x10, rows.Count, 0xC1);
