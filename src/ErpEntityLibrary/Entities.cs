@@ -15,6 +15,7 @@ namespace ErpEntityLibrary
     public class ST_TABLO_TAHSILATFIS
     {
         public int ID { get; set; }
+        public string SIRKETKODU { get; set; }
         public string FISNO { get; set; }
         public string CARIKOD { get; set; }
         public DateTime? TARIH { get; set; }

@@ -114,7 +114,7 @@ namespace QuantumErpServisi.Services
         Tutar = CASE WHEN @IsAlacakli = 1 THEN Alacak ELSE Borc END,
         RunningTotal = SUM(CASE WHEN @IsAlacakli = 1 THEN Alacak ELSE Borc END)
                     OVER (ORDER BY Tarih DESC, ID DESC ROWS UNBOUNDED PRECEDING)
-    FROM CariHareketleri WITH (READPAST)
+    FROM CariHareketleri
     WHERE CariId = @CariId
     AND SirketKodu = @SirketKodu
     AND ((@IsAlacakli = 1 AND Alacak > 0) OR (@IsAlacakli = 0 AND Borc > 0))

@@ -15,10 +15,11 @@ namespace QuantumErpServisi.Tests
     {
         private const string Sirket = "SMSTEST";
         private readonly List<string> _log = new List<string>();
-        private readonly ST_TABLO_TAHSILATFIS _fis, _telefonsuzFis, _detaysizFis;
+        private readonly ST_TABLO_TAHSILATFIS _fis, _telefonsuzFis, _detaysizFis, _digerSirketFisi;
 
         // A customer with a mobile number and a receipt paid in cash and by card, a customer with no
-        // mobile number, and a receipt with no details.
+        // mobile number, a receipt with no details, and another company's receipt for the same
+        // account code.
         public SmsBildirimTests()
         {
             Db.Query("DELETE FROM TopluMesajParametreleri; DELETE FROM ST_TABLO_TAHSILATDETAY; DELETE FROM ST_TABLO_TAHSILATFIS; " +
@@ -29,13 +30,15 @@ namespace QuantumErpServisi.Tests
                 db.Sirketler.Add(new Sirketler { SirketKodu = Sirket, Tel = "02125550000" });
                 var cari = db.Cariler.Add(new Cariler { SirketKodu = Sirket, Kodu = "C1", Adi = "Yılmaz Ticaret", Ilgili = "Ayşe Yılmaz", CepTel = "5301112233" });
                 db.Cariler.Add(new Cariler { SirketKodu = Sirket, Kodu = "C2", Adi = "Telefonsuz" });
-                _fis = db.ST_TABLO_TAHSILATFIS.Add(new ST_TABLO_TAHSILATFIS { FISNO = "F1", CARIKOD = "C1", TARIH = new DateTime(2026, 3, 6, 10, 30, 0), TOPLAM = 150 });
-                _telefonsuzFis = db.ST_TABLO_TAHSILATFIS.Add(new ST_TABLO_TAHSILATFIS { FISNO = "F2", CARIKOD = "C2", TOPLAM = 10, SMSBILDIRILDI = false });
-                _detaysizFis = db.ST_TABLO_TAHSILATFIS.Add(new ST_TABLO_TAHSILATFIS { FISNO = "F3", CARIKOD = "C1", TOPLAM = 5 });
+                _fis = db.ST_TABLO_TAHSILATFIS.Add(new ST_TABLO_TAHSILATFIS { SIRKETKODU = Sirket, FISNO = "F1", CARIKOD = "C1", TARIH = new DateTime(2026, 3, 6, 10, 30, 0), TOPLAM = 150 });
+                _telefonsuzFis = db.ST_TABLO_TAHSILATFIS.Add(new ST_TABLO_TAHSILATFIS { SIRKETKODU = Sirket, FISNO = "F2", CARIKOD = "C2", TOPLAM = 10, SMSBILDIRILDI = false });
+                _detaysizFis = db.ST_TABLO_TAHSILATFIS.Add(new ST_TABLO_TAHSILATFIS { SIRKETKODU = Sirket, FISNO = "F3", CARIKOD = "C1", TOPLAM = 5 });
+                _digerSirketFisi = db.ST_TABLO_TAHSILATFIS.Add(new ST_TABLO_TAHSILATFIS { SIRKETKODU = "DIGER", FISNO = "F4", CARIKOD = "C1", TOPLAM = 20 });
                 db.SaveChanges();
                 db.ST_TABLO_TAHSILATDETAY.Add(new ST_TABLO_TAHSILATDETAY { FISID = _fis.ID, TUR = "Nakit", TUTAR = 100 });
                 db.ST_TABLO_TAHSILATDETAY.Add(new ST_TABLO_TAHSILATDETAY { FISID = _fis.ID, TUR = "Kredi Kartı", TUTAR = 50 });
                 db.ST_TABLO_TAHSILATDETAY.Add(new ST_TABLO_TAHSILATDETAY { FISID = _telefonsuzFis.ID, TUR = "Nakit", TUTAR = 10 });
+                db.ST_TABLO_TAHSILATDETAY.Add(new ST_TABLO_TAHSILATDETAY { FISID = _digerSirketFisi.ID, TUR = "Nakit", TUTAR = 20 });
                 db.SaveChanges();
                 Db.Query("INSERT INTO CariHareketleri (CariId, SirketKodu, Tarih, Tutar, Borc, Alacak) VALUES (@p0, @p1, @p2, 700, 700, 0), (@p0, @p1, @p2, 200, 0, 200)",
                     cari.CariId, Sirket, new DateTime(2026, 3, 1));
@@ -83,6 +86,7 @@ namespace QuantumErpServisi.Tests
             Assert.IsType<DateTime>(isaretler[0][2]);
             Assert.Equal(new object[] { false, DBNull.Value }, isaretler[1].Skip(1));
             Assert.Equal(new object[] { DBNull.Value, DBNull.Value }, isaretler[2].Skip(1));
+            Assert.Equal(new object[] { DBNull.Value, DBNull.Value }, isaretler[3].Skip(1));
         }
 
         [Fact]

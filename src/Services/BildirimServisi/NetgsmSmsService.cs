@@ -18,7 +18,7 @@ namespace QuantumErpServisi.Services.BildirimServisi
     /// </summary>
     internal class NetgsmSmsService
     {
-        private readonly HttpClient _httpClient;
+        private static readonly HttpClient _httpClient = new HttpClient();
         private readonly Action<string> _log;
         private readonly string _sirketKodu;
 
@@ -37,7 +37,6 @@ namespace QuantumErpServisi.Services.BildirimServisi
         /// </summary>
         internal NetgsmSmsService(Action<string> log, string sirketKodu)
         {
-            _httpClient = new HttpClient();
             _log = log;
             _sirketKodu = sirketKodu;
             _url = System.Configuration.ConfigurationManager.AppSettings["NetgsmUrl"] ?? _url;

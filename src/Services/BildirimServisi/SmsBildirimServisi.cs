@@ -61,7 +61,7 @@ namespace QuantumErpServisi.Services.BildirimServisi
                     // Null and false both count as not notified, so rows created before the flag
                     // existed are included.
                     var bildirilmemisFisler = context.ST_TABLO_TAHSILATFIS
-                        .Where(x => x.SMSBILDIRILDI == null || x.SMSBILDIRILDI == false)
+                        .Where(x => x.SIRKETKODU == sirketKodu && (x.SMSBILDIRILDI == null || x.SMSBILDIRILDI == false))
                         .ToList();
 
                     var smsListesi = new List<QuantumErpServisi.Models.SmsMessage>();
