@@ -21,7 +21,6 @@ static class TSql
         (@"\s*SELECT\s+\[(\w+)\]\s+FROM\s+\S+\s+WHERE\s+@@ROWCOUNT\s*>\s*0\s+AND\s+\[\w+\]\s*=\s*scope_identity\(\)", " RETURNING $1 AS \"$1\""),
         (@"\bINSERT\s+(?!INTO\b)", "INSERT INTO "),
         (@"(\[dbo\]|\bdbo)\.", ""),
-        (@"\s+WITH\s*\(\s*(READPAST|NOLOCK)\s*\)", ""),
         (@"\bbit\b", "boolean"),
         (@"\bdatetime2?\b", "timestamp"),
         (@"\bnvarchar\s*\(\s*max\s*\)", "text"),
