@@ -40,22 +40,22 @@ namespace QuantumErpServisi.Services
             // value rather than null.
             sqlsorgularım.sqlkomutcalistir("Update [CariHareketleri] Set AcikTutarOzelHesap=AcikTutar where AcikTutarOzelHesap is null ");
 
-            using (var s = new Erp_EntitiyEntities())
+            using (var context = new Erp_EntitiyEntities())
             {
-                s.Configuration.LazyLoadingEnabled = false;
-                s.Configuration.ProxyCreationEnabled = false;
+                context.Configuration.LazyLoadingEnabled = false;
+                context.Configuration.ProxyCreationEnabled = false;
                 // The query reads without tracking, so change detection has nothing to do. Writes
                 // go through SqlCommand instead.
-                s.Configuration.AutoDetectChangesEnabled = false;
+                context.Configuration.AutoDetectChangesEnabled = false;
                 // The grouped totals over all accounts can run long, so the timeout is raised to
                 // 180 seconds.
-                s.Database.CommandTimeout = 180;
+                context.Database.CommandTimeout = 180;
 
                 // Cari bazında bakiye ve açık tutar toplamları (SUM / COALESCE).
-                var kpi = s.Cariler.AsNoTracking()
+                var kpi = context.Cariler.AsNoTracking()
                     .Where(cari => cari.SirketKodu == _sirketKodu && (cariId <= 0 || cari.CariId == cariId))
                     .Join(
-                        s.CariHareketleri.AsNoTracking()
+                        context.CariHareketleri.AsNoTracking()
                             .Where(h => h.SirketKodu == _sirketKodu && (cariId <= 0 || h.CariId == cariId))
                             .GroupBy(h => h.CariId),
                         cari => cari.CariId,
@@ -100,11 +100,9 @@ namespace QuantumErpServisi.Services
                     // the balance's side. Opposite-side rows must stay at zero.
                     sqlsorgularım.sqlkomutcalistir_komut_nesne(resetCmd, true);
 
-                                              // Rows are ordered by Tarih then ID, both
-                                              // descending, so the newest entries take the balance
-                                              // first. ID breaks ties between entries on the same
-                                              // date.
-                                              var updateCmd = new SqlCommand()
+                    // Rows are ordered by Tarih then ID, both descending, so the newest entries
+                    // take the balance first. ID breaks ties between entries on the same date.
+                    var updateCmd = new SqlCommand()
                     {
                         CommandText = @"
 ;
