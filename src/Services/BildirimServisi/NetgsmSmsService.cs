@@ -29,7 +29,7 @@ namespace QuantumErpServisi.Services.BildirimServisi
         private string _username = "";
         private string _password = "";
         private string _url = "https://api.netgsm.com.tr/sms/rest/v2/send"; // Send (JSON) endpoint
-        private string _SmsHeader = "";
+        private string _smsHeader = "";
 
         /// <summary>
         /// Credentials are read once here; a database failure is logged and leaves IsConfigured
@@ -43,16 +43,16 @@ namespace QuantumErpServisi.Services.BildirimServisi
 
             try
             {
-                using (var _entitiy = new Erp_EntitiyEntities())
+                using (var context = new Erp_EntitiyEntities())
                 {
                     // Only parameter rows with SmsEntegrasyonTuru 1 apply; if several match,
                     // FirstOrDefault picks whichever the database returns first.
-                    var par = _entitiy.TopluMesajParametreleri.Where(p => p.SmsEntegrasyonTuru == 1).FirstOrDefault();
+                    var par = context.TopluMesajParametreleri.Where(p => p.SmsEntegrasyonTuru == 1).FirstOrDefault();
                     if (par != null)
                     {
                         _username = par.SmsMutluCellUserName;
                         _password = par.SmsMutluCellParola;
-                        _SmsHeader = par.SmsOrganizatorBaslik;
+                        _smsHeader = par.SmsOrganizatorBaslik;
                         // Without a row, the fields stay empty and IsConfigured stays false; the
                         // header is not required for this flag.
                         IsConfigured = !string.IsNullOrWhiteSpace(_username) && !string.IsNullOrWhiteSpace(_password);
@@ -74,17 +74,14 @@ namespace QuantumErpServisi.Services.BildirimServisi
         {
             var request = new SmsRequest
             {
-                msgheader = _SmsHeader, //57595 numarası ama biz kendi header bilgimizi kullanıyoruz, ünsüz olmasına dikkat edilecek 
+                msgheader = _smsHeader, //57595 numarası ama biz kendi header bilgimizi kullanıyoruz, ünsüz olmasına dikkat edilecek 
                 messages = smsList,     // birden fazla SMS göndermek için yapılan kontrol yani 
                 encoding = "TR", // Türkçe karakter 
                 iysfilter = "0" // OR (bireysel müşteriler için iy kaydı üzerinden gnder) TACIR (Ticarî ileti olduğunun ispatlanması gerekiyor gerekiyor) BIREYSEL
             };
 
-            // Gönder ve sonuç al
-            var response = await SendSmsAsync(request, token);
-
-            // Sonuç döndür
-            return response;
+            // Gönder ve sonucu döndür
+            return await SendSmsAsync(request, token);
 
         }
 
@@ -121,7 +118,7 @@ namespace QuantumErpServisi.Services.BildirimServisi
                     var result = JsonSerializer.Deserialize<SmsResponse>(responseContent);
 
                     // SmsLogs tablosunu buraya doldurabildik
-                    using (var _entitiy = new Erp_EntitiyEntities())
+                    using (var context = new Erp_EntitiyEntities())
                     {
                         // Only the exact code "00" counts as success; any other or missing code is
                         // logged as a failure.
@@ -143,7 +140,7 @@ namespace QuantumErpServisi.Services.BildirimServisi
                                 RecipientNumbers = string.Join(",", request.messages.Select(m => m.no)),
                                 GonderenKullanici = "QuantumErpService"
                             };
-                            _entitiy.SmsLogs.Add(log);
+                            context.SmsLogs.Add(log);
                         }
                         else // Eğer başarılı gönderilemezse
                         {
@@ -160,12 +157,12 @@ namespace QuantumErpServisi.Services.BildirimServisi
                                 RecipientNumbers = string.Join(",", request.messages.Select(m => m.no)),
                                 GonderenKullanici = "QuantumErpService"
                             };
-                            _entitiy.SmsLogs.Add(log);
+                            context.SmsLogs.Add(log);
                         }
                         // The log is saved before the result is returned, so a database error here
                         // lands in the catch and the caller sees failure even though the provider
                         // may have sent the messages.
-                        await _entitiy.SaveChangesAsync(token);
+                        await context.SaveChangesAsync(token);
                     }
 
                     if (result.code == "00")
