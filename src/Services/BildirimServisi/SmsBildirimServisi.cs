@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using ErpEntityLibrary;
+using QuantumErpServisi.Models;
 
 namespace QuantumErpServisi.Services.BildirimServisi
 {
@@ -64,7 +61,7 @@ namespace QuantumErpServisi.Services.BildirimServisi
                         .Where(x => x.SIRKETKODU == sirketKodu && (x.SMSBILDIRILDI == null || x.SMSBILDIRILDI == false))
                         .ToList();
 
-                    var smsListesi = new List<QuantumErpServisi.Models.SmsMessage>();
+                    var smsListesi = new List<SmsMessage>();
                     var tahsilatListesi = new List<ST_TABLO_TAHSILATFIS>();
 
                     _log?.Invoke($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [SMS] Bildirilmemiş fiş sayısı: {bildirilmemisFisler.Count} (Sirket={sirketKodu})");
@@ -84,7 +81,7 @@ namespace QuantumErpServisi.Services.BildirimServisi
                             // Cari bilgisi
                             var cariBilgi = context.Cariler
                                 .Where(x => x.Kodu == fis.CARIKOD && x.SirketKodu == sirketKodu)
-                                .Select(x => new { x.CepTel, x.Adi, x.Kodu, x.CariId, Ilgili = x.Ilgili })
+                                .Select(x => new { x.CepTel, x.Adi, x.Kodu, x.CariId, x.Ilgili })
                                 .FirstOrDefault();
 
                             // Customers with no mobile number are skipped without being marked, so
@@ -141,7 +138,7 @@ namespace QuantumErpServisi.Services.BildirimServisi
                                     mesaj += $" (İrtibat: {sirketTel})";
                                 }
 
-                                smsListesi.Add(new QuantumErpServisi.Models.SmsMessage { msg = mesaj, no = cariBilgi.CepTel });
+                                smsListesi.Add(new SmsMessage { msg = mesaj, no = cariBilgi.CepTel });
                             }
 
                             // Only receipts that produced at least one message reach this list, so
